@@ -36,11 +36,13 @@ public class ConnectionTests
     var log = new List<string>();
     host.Logged += (text, _) => log.Add(text);
 
-    Assert.StartsWith("Wrong passkey", await Refused(host, "AAAA-AAAA"));
-    Until(() => log.Contains("Someone tried a wrong passkey."));
-    for (var i = 0; i < 4; i++)
-      await Refused(host, "AAAA-AAAA");
-    Until(() => host.State == HostState.WaitingForHelper);
+    for (var i = 0; i < 5; i++)
+    {
+      Assert.StartsWith("Wrong passkey", await Refused(host, "AAAA-AAAA"));
+      Until(() => host.State == HostState.WaitingForHelper);
+    }
+    Assert.Equal("Someone tried a wrong passkey.", log[0]);
+    Assert.Contains("blocked for 2 minutes", log[4]);
     Assert.Contains("Too many wrong passkeys", await Refused(host));
     host.Stop();
   }
@@ -63,6 +65,7 @@ public class ConnectionTests
     var host = Host(new ScreenAndInput());
     host.Stop();
     Assert.Equal(HostState.Stopped, host.State);
+    Thread.Sleep(300); // the relay sees the registration close
     Assert.Contains("not online", await Refused(host));
   }
 

@@ -81,6 +81,7 @@ public sealed class HostService
         relay = await RelayProtocol.OpenAsync(Server, $"HOST {Id} {_token}", token);
         Set(HostState.WaitingForHelper, "Ready. Tell your helper the ID and passkey.");
         RelayProtocol.Expect(await RelayProtocol.ReadTextAsync(relay, token), "PAIR");
+        Set(HostState.Relaying, "A helper is connecting…");
       }
       catch (Exception ex)
       {

@@ -38,10 +38,11 @@ public sealed class ViewerSession : PeerSession
       _ = session.ReceiveAsync();
       return session;
     }
-    catch
+    catch (Exception ex)
     {
       if (channel is null) stream.Dispose();
       else channel.Dispose();
+      if (ex is EndOfStreamException) throw new IOException("Your friend's PC closed the connection.");
       throw;
     }
   }
