@@ -456,7 +456,7 @@ public sealed class MainWindow : Window
             // connection succeeds.
             _partnerPasskey.Text = "";
             SetConnectStatus($"Connected to {remote}.", "Good");
-            State.Write($"Connected to {remote}.", LogKind.Good);
+            State.Write($"Connected to {remote}.", LogKind.Ok);
             new ViewerWindow(session, id).Show();
         }
         catch (OperationCanceledException)
@@ -466,7 +466,7 @@ public sealed class MainWindow : Window
         catch (Exception ex)
         {
             SetConnectStatus(ex.Message, "Bad");
-            State.Write($"Connecting failed: {ex.Message}", LogKind.Bad);
+            State.Write($"Connecting failed: {ex.Message}", LogKind.Error);
         }
         finally
         {
@@ -522,7 +522,7 @@ public sealed class MainWindow : Window
 
     private void Copy(string text, string what)
     {
-        if (Ui.CopyToClipboard(text)) State.Write($"{what} copied.", LogKind.Good);
+        if (Ui.CopyToClipboard(text)) State.Write($"{what} copied.", LogKind.Ok);
     }
 
     // ---- Updates ----
@@ -556,7 +556,7 @@ public sealed class MainWindow : Window
                 Dialog.Info(this, "Checking for updates", $"CylaNia {AppInfo.Version} is the newest version.");
             return;
         }
-        State.Write($"CylaNia {_update.Version} is available.", LogKind.Good);
+        State.Write($"CylaNia {_update.Version} is available.", LogKind.Ok);
         ShowUpdateBar(_update);
     }
 
