@@ -57,7 +57,9 @@ public sealed class HostService
   {
     if (_running is not null) return;
     _running = new CancellationTokenSource();
-    _ = RunAsync(_running.Token);
+    var token = _running.Token;
+    // On the thread pool, so neither the passkey check nor the screen capture runs on the caller's UI thread.
+    _ = Task.Run(() => RunAsync(token));
   }
 
   /// Ends the loop and any session.
@@ -128,7 +130,7 @@ public sealed class HostService
       if (type != MessageType.Hello) return;
       var helper = PeerSession.Read<PeerInfo>(body);
       Set(HostState.Relaying, $"{helper.Name} ({helper.Machine}) wants to connect…");
-      if (!await Task.Run(() => _consent(helper), token))
+      if (!_consent(helper))
       {
         await channel.SendAsync(MessageType.Bye, Encoding.UTF8.GetBytes("Your friend declined the connection."), token);
         Log($"You declined {helper.Name}.", LogKind.Note);
