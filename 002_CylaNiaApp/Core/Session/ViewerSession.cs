@@ -51,8 +51,12 @@ public sealed class ViewerSession : PeerSession
 
   public Task SetQualityAsync(QualityMode quality) => SendJsonAsync(MessageType.Quality, quality);
 
-  public async Task SendFileAsync(string path) =>
+  public async Task SendFileAsync(string path)
+  {
+    // One file is one message, which must stay below the largest frame.
+    if (new FileInfo(path).Length > RelayProtocol.MaxFrame - 4096) throw new IOException("Files over 256 MB can't be sent.");
     await SendAsync(MessageType.File, [.. Encoding.UTF8.GetBytes(Path.GetFileName(path)), 0, .. await File.ReadAllBytesAsync(path)]);
+  }
 
   protected override void Handle(MessageType type, byte[] body)
   {
