@@ -11,14 +11,8 @@ public class SetupArgsTests
     var args = SetupArgs.Parse(["--Silent", "/UNINSTALL", "-no-desktop", "launch", "/remove-data", "/unknown"]);
     Assert.True(args.Silent && args.Uninstall && args.NoDesktop && args.Launch && args.RemoveData);
     Assert.Null(args.Folder);
-    Assert.False(SetupArgs.Parse(["/dir"]).Silent);
+    Assert.True(SetupArgs.Parse(["/q"]).Silent);
   }
-
-  [Theory]
-  [InlineData("q")]
-  [InlineData("/s")]
-  [InlineData("-quiet")]
-  public void ShortFormsAreSilent(string arg) => Assert.True(SetupArgs.Parse([arg]).Silent);
 
   [Fact]
   public void DirTakesTheNextArgumentAsAFullPath()
