@@ -14,13 +14,15 @@ public class SessionTests
     var desktop = new ScreenAndInput();
     var host = Host(desktop);
     var viewer = await Connect(host);
+    Thread.Sleep(300); // the first frame goes by before anyone listens
     var frames = new ConcurrentQueue<byte[]>();
     viewer.FrameReceived += frames.Enqueue;
 
+    await viewer.SetQualityAsync(QualityMode.Sharp);
+    Until(() => frames.Any(f => f.SequenceEqual(desktop.Screen)));
+    Assert.Equal(QualityMode.Sharp.JpegQuality(), desktop.LastQuality);
     desktop.Screen = [9, 8, 7];
     Until(() => frames.Any(f => f.SequenceEqual(desktop.Screen)));
-    await viewer.SetQualityAsync(QualityMode.Sharp);
-    Until(() => desktop.LastQuality == QualityMode.Sharp.JpegQuality());
     host.Stop();
   }
 

@@ -146,6 +146,7 @@ public sealed class HostService
       Log($"{helper.Name} ({helper.Machine}) connected.", LogKind.Ok);
       await session.RunAsync();
       Session = null;
+      Changed?.Invoke();
       Log($"{helper.Name} left: {session.EndReason}", LogKind.Info);
     }
     catch (Exception ex) when (!token.IsCancellationRequested)

@@ -11,6 +11,7 @@ public sealed class HostSession : PeerSession
   private readonly IDesktop _desktop;
   private readonly Action<string, LogKind> _log;
   private QualityMode _quality;
+  private byte[]? _last;
 
   internal HostSession(SecureChannel channel, PeerInfo helper, Permissions permissions, IDesktop desktop, Action<string, LogKind> log)
     : base(channel, permissions)
@@ -37,17 +38,16 @@ public sealed class HostSession : PeerSession
 
   private async Task SendScreenAsync()
   {
-    byte[]? last = null;
     while (!Ending.IsCancellationRequested)
     {
       byte[]? frame = null;
       // A screen that can't be read (a locked or secure desktop) sends nothing until it can.
       try { frame = _desktop.Capture(_quality.JpegQuality()); }
       catch (Exception) { }
-      if (frame is not null && (last is null || !frame.AsSpan().SequenceEqual(last)))
+      if (frame is not null && (_last is null || !frame.AsSpan().SequenceEqual(_last)))
       {
         await SendAsync(MessageType.Frame, frame);
-        last = frame;
+        _last = frame;
       }
       try { await Task.Delay(100, Ending); }
       catch (OperationCanceledException) { }
@@ -59,7 +59,8 @@ public sealed class HostSession : PeerSession
     switch (type)
     {
       case MessageType.Input when Control: _desktop.Apply(Read<InputEvent>(body)); break;
-      case MessageType.Quality: _quality = Read<QualityMode>(body); break;
+      // The helper asks for the quality once its window shows frames, so the screen is sent again.
+      case MessageType.Quality: (_quality, _last) = (Read<QualityMode>(body), null); break;
       case MessageType.File: _ = SaveAsync(body); break;
     }
   }

@@ -56,7 +56,7 @@ public abstract class PeerSession
       try { Task.Run(() => _channel.SendAsync(MessageType.Bye, Encoding.UTF8.GetBytes(reason), Ending)).Wait(2000); }
       catch (Exception) { }
     }
-    End("The session was ended on this PC.");
+    End("You ended the session.");
   }
 
   protected async Task SendAsync(MessageType type, byte[] body)
