@@ -17,7 +17,6 @@ public class ConnectionTests
     host.Logged += (text, _) => log.Add(text);
 
     var viewer = await Connect(host, host.Passkey.ToLowerInvariant());
-    Until(() => host.Session is not null);
     Assert.Equal(new PeerInfo("Friend", Environment.MachineName), viewer.Host);
     Assert.Equal(Helper, host.Session!.Helper);
     Assert.Equal(HostState.Relaying, host.State);
@@ -92,7 +91,6 @@ public class ConnectionTests
   {
     var host = Host(new ScreenAndInput());
     var viewer = await Connect(host);
-    Until(() => host.Session is not null);
     host.Stop();
     Until(() => viewer.EndReason is not null);
     Assert.Equal("Your friend stopped sharing.", viewer.EndReason);

@@ -37,8 +37,13 @@ public static class Peers
     return host;
   }
 
-  public static Task<ViewerSession> Connect(HostService host, string? passkey = null) =>
-    ViewerSession.ConnectAsync(Server, host.Id, passkey ?? host.Passkey, Helper, _ => { }, CancellationToken.None);
+  /// Returns once both sides hold the session.
+  public static async Task<ViewerSession> Connect(HostService host, string? passkey = null)
+  {
+    var viewer = await ViewerSession.ConnectAsync(Server, host.Id, passkey ?? host.Passkey, Helper, _ => { }, CancellationToken.None);
+    Until(() => host.Session is not null);
+    return viewer;
+  }
 
   public static async Task<string> Refused(HostService host, string? passkey = null) =>
     (await Assert.ThrowsAsync<IOException>(() => Connect(host, passkey))).Message;

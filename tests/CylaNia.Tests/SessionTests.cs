@@ -33,7 +33,6 @@ public class SessionTests
     var host = Host(desktop);
     host.AllowControl = false;
     var viewer = await Connect(host);
-    Until(() => host.Session is not null);
     Assert.False(viewer.Control);
 
     var click = new InputEvent(InputKind.MouseDown, 0.5, 0.25, Button: 1);
@@ -58,7 +57,6 @@ public class SessionTests
   {
     var host = Host(new ScreenAndInput());
     var viewer = await Connect(host);
-    Until(() => host.Session is not null);
     var notices = new ConcurrentQueue<string>();
     viewer.Noticed += notices.Enqueue;
 
@@ -82,7 +80,6 @@ public class SessionTests
   {
     var host = Host(new ScreenAndInput());
     var viewer = await Connect(host);
-    Until(() => host.Session is not null);
     var session = host.Session!;
     var atHost = new ConcurrentQueue<string>();
     var atViewer = new ConcurrentQueue<string>();

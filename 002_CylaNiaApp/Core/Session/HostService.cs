@@ -14,6 +14,7 @@ public sealed class HostService
   private const int MaxWrongPasskeys = 5;
   private static readonly TimeSpan BlockTime = TimeSpan.FromMinutes(2);
   private static readonly TimeSpan RetryTime = TimeSpan.FromSeconds(10);
+  private const string NotSharing = "Not sharing. Turn on \"Ready for a helper\" to get help.";
 
   private readonly string _token;
   private readonly IDesktop _desktop;
@@ -37,7 +38,7 @@ public sealed class HostService
   public string Server { get; set; }
   public string DisplayName { get; set; } = "";
   public HostState State { get; private set; }
-  public string StatusText { get; private set; } = "Not sharing. Turn on \"Ready for a helper\" to get help.";
+  public string StatusText { get; private set; } = NotSharing;
   public bool IsRunning => _running is not null;
   public HostSession? Session { get; private set; }
   public bool AllowControl { get; set; } = true;
@@ -69,7 +70,7 @@ public sealed class HostService
     _running = null;
     running.Cancel();
     Session?.Disconnect("Your friend stopped sharing.", true);
-    Set(HostState.Stopped, "Not sharing. Turn on \"Ready for a helper\" to get help.");
+    Set(HostState.Stopped, NotSharing);
   }
 
   private async Task RunAsync(CancellationToken token)
