@@ -110,15 +110,14 @@ namespace CylaNia.Setup
             // GetProcessesByName takes the name without ".exe". Name matches are then narrowed by
             // image path, so copies run from another folder keep running. Non-matches are disposed
             // here; the caller owns and must dispose the returned ones.
-            foreach (var name in new[] { AppName })
-                foreach (var process in Process.GetProcessesByName(name))
-                {
-                    var path = ImagePath(process.Id);
-                    if (path is not null && IsInside(path, folder))
-                        result.Add(process);
-                    else
-                        process.Dispose();
-                }
+            foreach (var process in Process.GetProcessesByName(AppName))
+            {
+                var path = ImagePath(process.Id);
+                if (path is not null && IsInside(path, folder))
+                    result.Add(process);
+                else
+                    process.Dispose();
+            }
 
             return result;
         }

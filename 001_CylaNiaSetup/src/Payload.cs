@@ -47,7 +47,7 @@ namespace CylaNia.Setup
         public IReadOnlyList<Entry> Entries { get; }
 
         /// <summary>True when this copy carries a copy of the app — false in the bare uninstaller copy (<c>Uninstall.exe</c>).</summary>
-        public bool HasApp => Find("CylaNia.exe") is not null;
+        public bool HasApp => Find(Installer.AppExe) is not null;
 
         public Entry? Find(string name) =>
             Entries.FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
