@@ -14,9 +14,7 @@ using CylaNia.Core.Relay;
 using CylaNia.Core.Security;
 using CylaNia.Core.Session;
 using CylaNia.Core.Updates;
-using MessageBox = System.Windows.MessageBox;
 using ColumnDefinition = System.Windows.Controls.ColumnDefinition;
-using Control = System.Windows.Controls.Control;
 using Grid = System.Windows.Controls.Grid;
 using RowDefinition = System.Windows.Controls.RowDefinition;
 
@@ -92,7 +90,7 @@ public sealed class MainWindow : Window
         {
             // Ignore toggles that UpdateHost makes while it mirrors host.IsRunning, so that only a
             // user click changes ShareOnStart and the host.
-            if (_updating) return;
+            if (_updatingHost) return;
             State.Settings.ShareOnStart = on;
             State.Settings.Save();
             if (on) State.Host.Start();
@@ -315,11 +313,11 @@ public sealed class MainWindow : Window
         };
         _hostDot.Fill = Ui.Brush(dot);
 
-        // Raise _updating while IsChecked is set from code. Without it the switch callback would
+        // Raise _updatingHost while IsChecked is set from code. Without it the switch callback would
         // treat the change as a user toggle and save settings and start or stop the host again.
-        _updating = true;
+        _updatingHost = true;
         _sharing.IsChecked = host.IsRunning;
-        _updating = false;
+        _updatingHost = false;
 
         _sessionBox.Visibility = host.Session != null ? Visibility.Visible : Visibility.Collapsed;
         UpdateSessionText();
@@ -527,7 +525,7 @@ public sealed class MainWindow : Window
 
     // ---- Updates ----
 
-    private bool _updating;
+    private bool _updatingHost;
 
     /// <summary>Looks for a newer release and offers it; <paramref name="quiet"/> is used at startup.</summary>
     public async Task CheckForUpdatesAsync(bool quiet)
@@ -539,8 +537,7 @@ public sealed class MainWindow : Window
         {
             // ConfigureAwait(true) resumes on the UI thread, which the dialogs and ShowUpdateBar
             // below require.
-            UpdateInfo? update = await Task.Run(() => Updater.CheckAsync()).ConfigureAwait(true);
-            _update = update;
+            _update = await Task.Run(() => Updater.CheckAsync()).ConfigureAwait(true);
         }
         catch (Exception ex)
         {
